@@ -17,16 +17,20 @@ public static class WebConfigINI
             if (returnValue.Trim().Equals(""))
             {
                 String tempPath = HostingEnvironment.ApplicationPhysicalPath;
-                String[] Arrpath = tempPath.Split('\\');
+                String[] Arrpath = tempPath.Split('\\', '/');
                 Arrpath = Arrpath.Where(item => item != string.Empty).ToArray();
                 Arrpath = Arrpath.Take(Arrpath.Count() - 1).ToArray();
                 foreach (string s in Arrpath)
                 {
                     if (returnValue.Trim().Length > 0)
                     {
-                        returnValue = returnValue + "\\";
+                        returnValue = returnValue + Path.DirectorySeparatorChar;
                     }
                     returnValue = returnValue + s;
+                }
+                if (tempPath.StartsWith("/"))
+                {
+                    returnValue = "/" + returnValue;
                 }
             }
             return returnValue;

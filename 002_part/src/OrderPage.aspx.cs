@@ -9,7 +9,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
-using VarthagamSoft.Common;
+using GarreDor.Common;
 using Newtonsoft.Json;
 using System.Web.Services;
 using System.Collections.Generic;
@@ -39,7 +39,7 @@ public partial class OrderPage : System.Web.UI.Page
             }
         }
         // when maintenance running no data save in webOrder.
-        if (WebConfigINI.value(WebConfigINI.SectionName.WebScreen, WebConfigINI.SettingName.maintenacemode).Equals("1"))
+        if (WebConfigINI.value(WebConfigINI.SectionName.WebOrderConfig, WebConfigINI.SettingName.Maintenance).Equals("1"))
         {
             Response.Redirect("Maintenance.aspx");
         }
@@ -497,7 +497,7 @@ public partial class OrderPage : System.Web.UI.Page
     {
         try
         {
-            SqlConnection oCon = new SqlConnection(WebConfigINI.DatabaseConnetion(WebConfigINI.SectionName.connection));
+            SqlConnection oCon = new SqlConnection(WebConfigINI.DatabaseConnetion(WebConfigINI.SectionName.WebOrderConnection));
             oCon.Open();
             SqlCommand cmd = new SqlCommand("getCustomerMasterData_WO", oCon);
             cmd.CommandType = CommandType.StoredProcedure;
@@ -1060,10 +1060,10 @@ public partial class OrderPage : System.Web.UI.Page
             List<List<OrderContract>> result = ord_list.GroupBy(u => u.prodcompanyid)
                               .Select(grp => grp.ToList())
                               .ToList();
-            GlobalVariables.ConnectionString = WebConfigINI.DatabaseConnetion(WebConfigINI.SectionName.connection);
+            GlobalVariables.ConnectionString = WebConfigINI.DatabaseConnetion(WebConfigINI.SectionName.WebOrderConnection);
             GlobalVariables.TranYear = new DatabaseUtil().GetValue("Select top 1 fyd_tranyear from FinancialYear_details where fyd_isdefault=1", "2016_2017", true).ToString();
 
-            string logging = WebConfigINI.value(WebConfigINI.SectionName.WebScreen, WebConfigINI.SettingName.orderingLogging);
+            string logging = WebConfigINI.value(WebConfigINI.SectionName.WebOrderConfig, WebConfigINI.SettingName.WriteLogDataCollection);
 
             foreach (List<OrderContract> order_list in result)
             {
@@ -1299,7 +1299,7 @@ public partial class OrderPage : System.Web.UI.Page
     {
         List<string> result = new List<string>();
 
-        using (SqlConnection con = new SqlConnection(WebConfigINI.DatabaseConnetion(WebConfigINI.SectionName.connection)))
+        using (SqlConnection con = new SqlConnection(WebConfigINI.DatabaseConnetion(WebConfigINI.SectionName.WebOrderConnection)))
         {
             using (SqlCommand cmd = new SqlCommand("select DISTINCT Prod_Name from Product_Master where Prod_Name LIKE '%'+@SearchText+'%'", con))
             {

@@ -1,4 +1,4 @@
-using VarthagamSoft.Common;
+using GarreDor.Common;
 
 
 /// <summary>

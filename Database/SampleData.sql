@@ -1,0 +1,28 @@
+-- Sample data: two companies, two reps (one sees only his own customers), customers and products of each company.
+INSERT INTO configuration (conf_name, conf_value, conf_role_id, conf_company_id) VALUES ('WOCompanyid', '', 1, '1,2');
+INSERT INTO configuration (conf_name, conf_value, conf_role_id, conf_company_id) VALUES ('AllowExpiryDaysSA', '30', 1, NULL);
+INSERT INTO configuration (conf_name, conf_value, conf_role_id, conf_company_id) VALUES ('WODontAllowdExpiryItem', '1', 1, NULL);
+INSERT INTO configuration (conf_name, conf_value, conf_role_id, conf_company_id) VALUES ('maxItemAllowed', '3', 1, NULL);
+INSERT INTO configuration (conf_name, conf_value, conf_role_id, conf_company_id) VALUES ('WOShowonlystockvalue', '1', 1, NULL);
+INSERT INTO FinancialYear_details (fyd_tranyear, fyd_isdefault) VALUES ('2025_2026', 0);
+INSERT INTO FinancialYear_details (fyd_tranyear, fyd_isdefault) VALUES ('2026_2027', 1);
+INSERT INTO rep_master VALUES (1, 'Ravi Kumar', 'ravi@123', '1985-04-12', 1);
+INSERT INTO rep_master VALUES (2, 'Suresh Babu', 'suresh@123', '1990-09-30', 0);
+INSERT INTO Customer_Master VALUES (101, 'Anand Medicals', '12 Main Road', 'Gandhi Nagar', 'Chennai', '600020', '9840000101', '044-2440101', 50000, 30, 15, 12500.50, 3, 1, 1, 1, 1);
+INSERT INTO Customer_Master VALUES (102, 'Balaji Pharma', '4 Lake View Street', 'Anna Nagar', 'Chennai', '600040', '9840000102', '044-2620102', 75000, 45, 30, 0, 0, 1, 1, 2, 2);
+INSERT INTO Customer_Master VALUES (103, 'City Chemists', '88 Market Lane', 'Town Hall', 'Coimbatore', '641001', '9840000103', '', 20000, 15, 7, 4300, 1, 2, 1, 1, 3);
+INSERT INTO Customer_Master VALUES (104, 'Deepa Stores', '7 Temple Street', 'Fort', 'Madurai', '625001', '9840000104', '', 10000, 15, 7, 0, 0, 2, 0, 2, 4);
+INSERT INTO Tax_Master VALUES (1, 0);
+INSERT INTO Tax_Master VALUES (2, 5);
+INSERT INTO Tax_Master VALUES (3, 12);
+INSERT INTO Tax_Master VALUES (4, 18);
+INSERT INTO Product_Master VALUES (1001, 'Paracetamol 500mg Tab', 20, 25, 'CIP', 1, 2, 1, 1, 1);
+INSERT INTO Product_Master VALUES (1002, 'Amoxicillin 250mg Cap', 55.5, 65, 'SUN', 1, 3, 1, 1, 2);
+INSERT INTO Product_Master VALUES (1003, 'Cough Syrup 100ml', 80, 95, 'DAB', 1, 4, 2, 1, 3);
+INSERT INTO Product_Master VALUES (1004, 'Vitamin C Tab', 30, 35, 'ABB', 1, 2, 2, 1, 4);
+INSERT INTO Product_Master VALUES (1005, 'Antacid Gel 200ml', 45, 52, 'SUN', 1, 1, 1, 1, 5);
+INSERT INTO Stock VALUES (1001, 500, 400);
+INSERT INTO Stock VALUES (1002, 120, 200);
+INSERT INTO Stock VALUES (1003, 60, 300);
+INSERT INTO Stock VALUES (1004, 40, 20);
+INSERT INTO Offer_Master VALUES (1001, '10+1');
