@@ -25,4 +25,8 @@ public interface IOrderService
      [OperationContract]
     [WebInvoke(Method = "POST", UriTemplate = "PlaceReceipt", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
     bool PlaceReceipt(LReceipt order);
+
+    [OperationContract]
+    [WebInvoke(Method = "POST", UriTemplate = "WOServicePackApply", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
+    ServicePackApply WOServicePackApply(ServicePackApply sp);
 }

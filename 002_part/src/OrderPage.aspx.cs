@@ -486,6 +486,18 @@ public partial class OrderPage : System.Web.UI.Page
         try
         {
             DataTable dtCus = QueryExecuteObject.dataTable("Select Cus_Name, Cus_Mobile, Cus_Place, Cus_Code from customer_master where cus_activemode = 1 order by Cus_Name");
+            ddlCustomer.DataSource = dtCus;
+            ddlCustomer.DataBind();
+            if (Session["uType"].ToString() == "C")
+            {
+                txtCustomerCode.Text = Session["UserID"].ToString();
+                ddlCustomer.Visible = false;
+            }
+            if (ddlCustomer.Items.FindByValue(txtCustomerCode.Text) != null)
+            {
+                ddlCustomer.SelectedValue = txtCustomerCode.Text;
+                Customer.Text = ddlCustomer.SelectedItem.Text;
+            }
         }
         catch (Exception ex)
         {
@@ -974,6 +986,8 @@ public partial class OrderPage : System.Web.UI.Page
     #region Other Method
     protected void ddlCustomer_SelectedIndexChanged(object sender, EventArgs e)
     {
+        Customer.Text = ddlCustomer.SelectedItem.Text;
+        txtCustomerCode.Text = ddlCustomer.SelectedValue;
         GetCustomerData(0);
 
     }
@@ -1311,6 +1325,21 @@ public partial class OrderPage : System.Web.UI.Page
                     result.Add(dr["Prod_Name"].ToString());
                 }
                 return result;
+            }
+        }
+    }
+
+    [System.Web.Services.WebMethod]
+    public static string GetProductData(string product)
+    {
+        using (SqlConnection con = new SqlConnection(WebConfigINI.DatabaseConnetion(WebConfigINI.SectionName.WebOrderConnection)))
+        {
+            using (SqlCommand cmd = new SqlCommand("Select top 1 Prod_Code, Prod_Name, Prod_Recent_SalRate, Prod_Recent_MRP, isnull(Qty,0) as Qty, Prod_MfrShortName, case when Offer='' then 'NA' else Offer end as Offer, tax, Prod_CompanyID, prod_expiry_age from QryGetWebProduct where Prod_Name=@Product", con))
+            {
+                con.Open();
+                cmd.Parameters.AddWithValue("@Product", product);
+                SqlDataReader dr = cmd.ExecuteReader();
+                return dr.Read() ? string.Join("~", Enumerable.Range(0, dr.FieldCount).Select(i => dr[i].ToString())) : "";
             }
         }
     }
