@@ -89,7 +89,7 @@ case "${1:-}" in
         rm -f "$RUN/test.sqlite"
         start "$RUN/test.sqlite"
         trap stop EXIT
-        dotnet test "$ROOT/tests/WebOrder.Tests/WebOrder.Tests.csproj" -nologo
+        dotnet test "$ROOT/tests/WebOrder.Tests/WebOrder.Tests.csproj" -nologo "${@:2}"
         ;;
     *) echo "usage: $0 build|start|stop|test" >&2; exit 2 ;;
 esac

@@ -493,7 +493,7 @@ public partial class OrderPage : System.Web.UI.Page
                 txtCustomerCode.Text = Session["UserID"].ToString();
                 ddlCustomer.Visible = false;
             }
-            if (ddlCustomer.Items.FindByValue(txtCustomerCode.Text) != null)
+            if (!txtCustomerCode.Text.Equals("") && ddlCustomer.Items.FindByValue(txtCustomerCode.Text) != null)
             {
                 ddlCustomer.SelectedValue = txtCustomerCode.Text;
                 Customer.Text = ddlCustomer.SelectedItem.Text;
@@ -1362,7 +1362,7 @@ public partial class OrderPage : System.Web.UI.Page
                 statusText = "failed";
             }
 
-            _placeOrderStatusCookie.Value = seqNo + "~" + orderNo + "~" + statusText + "~" + exceptionMessage;
+            _placeOrderStatusCookie.Value = seqNo + "~" + orderNo + "~" + statusText + "~" + exceptionMessage.Replace("\r", "").Replace("\n", " ");
             _placeOrderStatusCookie.Expires = DateTime.Now.AddDays(20);
             Response.Cookies.Add(_placeOrderStatusCookie);
             pageCommonVariable.OrderNo = orderNo;

@@ -60,6 +60,11 @@ namespace WebOrder.Tests
             return ds.Tables[0];
         }
 
+        public static void Execute(String sql)
+        {
+            new DatabaseUtil().ExecuteStatement(sql);
+        }
+
         public static int Scalar(String sql, params Object[] values)
         {
             return Convert.ToInt32(Query(sql, values).Rows[0][0]);
@@ -208,6 +213,11 @@ namespace WebOrder.Tests
         {
             String record = (String)Site.Json("POST", "OrderPage.aspx/GetProductData", new JObject { ["product"] = productName }.ToString())["d"];
             return Post("btnAdd", "Product", productName, "txtProductCode", record, "txtQuantity", quantity);
+        }
+
+        public String[] Products()
+        {
+            return Regex.Matches(Html, "lblProductName_\\d+\"[^>]*>([^<]*)<").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
         }
 
         public String Alert()
