@@ -131,16 +131,9 @@ class Database:
         results = []
         for stmt in split_statements(sql):
             low = stmt.strip().lower()
-            if re.match(r"(set|use|print)\s", low) or low in ("begin transaction", "begin tran", "commit", "commit transaction"):
-                continue
             if low.startswith("create proc"):
                 name, plist, body = parse_procedure(stmt)
                 con.execute("insert or replace into __procedures values (?,?,?)", (name.lower(), json.dumps(plist), body))
-                continue
-            if re.match(r"(exec|execute)\s", low):
-                m = re.match(r"\s*exec(?:ute)?\s+\[?(\w+)\]?(.*)$", stmt, re.I | re.S)
-                args = [a.split("=", 1) for a in m.group(2).split(",") if a.strip()]
-                results += self.call(con, m.group(1), {k.strip(): literal(v) for k, v in args})
                 continue
             try:
                 cur = con.execute(rewrite(stmt), Params(params or {}))
