@@ -28,7 +28,7 @@ public static class Log
     public static void writeInformation(String info)
     {
         String logFile = "Log/InfoLog.txt";
-        logFile = System.Web.HttpContext.Current.Server.MapPath(logFile);
+        logFile = Path.Combine(System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath, logFile);
         Boolean writeAppend = logFileAppend(logFile);
 
         StreamWriter streamWriter = new StreamWriter(logFile, writeAppend);
@@ -43,7 +43,7 @@ public static class Log
         try
         {
             String logFile = "Log/ErrorLog.txt";
-            logFile = System.Web.HttpContext.Current.Server.MapPath(logFile);
+            logFile = Path.Combine(System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath, logFile);
             Boolean writeAppend = logFileAppend(logFile);
             StreamWriter streamWriter = new StreamWriter(logFile, writeAppend);
             streamWriter.WriteLine("********** {0} **********", DateTime.Now);

@@ -820,7 +820,7 @@ public partial class OrderPage : System.Web.UI.Page
                 }
                 if (!dontShowAlert)
                 {
-                    ScriptManager.RegisterClientScriptBlock(this.Page, this.GetType(), "alertMessage", "alert('" + alertMessage + "')", true);
+                    ScriptManager.RegisterClientScriptBlock(this.Page, this.GetType(), "alertMessage", "alert('" + alertMessage + "');", true);
                 }
                 if (gvProducts.Rows.Count <= WebCommon.maxItemAllowed)
                 {

@@ -114,12 +114,15 @@ namespace WebOrder.Tests
         [Fact]
         public void Operations_answer_a_fault_when_the_database_is_down()
         {
+            String errorLog = Path.Combine(Site.Root, "WebOrder", "Log", "ErrorLog.txt");
+            long logged = File.Exists(errorLog) ? new FileInfo(errorLog).Length : 0;
             Site.WithSetting("Port", "1", () =>
             {
                 var response = Site.Send("GET", Svc + "GetUserDetails/1");
                 Assert.Equal(500, (int)response.StatusCode);
                 Assert.Contains("Fault", response.Content.ReadAsStringAsync().Result);
             });
+            Assert.Contains("Exception Type: System.Data.SqlClient.SqlException", File.ReadAllText(errorLog).Substring((int)logged));
         }
     }
 }

@@ -220,9 +220,10 @@ namespace WebOrder.Tests
             return Regex.Matches(Html, "lblProductName_\\d+\"[^>]*>([^<]*)<").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
         }
 
+        /// <summary>The message of an alert whose statement ends, so that the script after it still parses.</summary>
         public String Alert()
         {
-            Match m = Regex.Match(Html, "alert\\('([^']*)'");
+            Match m = Regex.Match(Html, "alert\\('([^']*)'\\)(\\.value = '')?;");
             return m.Success ? m.Groups[1].Value : null;
         }
     }
