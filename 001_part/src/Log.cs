@@ -31,11 +31,13 @@ public static class Log
         logFile = Path.Combine(System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath, logFile);
         Boolean writeAppend = logFileAppend(logFile);
 
-        StreamWriter streamWriter = new StreamWriter(logFile, writeAppend);
-        streamWriter.WriteLine("********** {0} **********", DateTime.Now);
-        streamWriter.Write("Information : ");
-        streamWriter.WriteLine(info);
-        streamWriter.Close();
+        using (StreamWriter streamWriter = new StreamWriter(logFile, writeAppend))
+        {
+            streamWriter.WriteLine("********** {0} **********", DateTime.Now);
+            streamWriter.Write("Information : ");
+            streamWriter.WriteLine(info);
+            streamWriter.Close();
+        }
     }
 
     public static void writeLog(Exception exc)
@@ -45,32 +47,34 @@ public static class Log
             String logFile = "Log/ErrorLog.txt";
             logFile = Path.Combine(System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath, logFile);
             Boolean writeAppend = logFileAppend(logFile);
-            StreamWriter streamWriter = new StreamWriter(logFile, writeAppend);
-            streamWriter.WriteLine("********** {0} **********", DateTime.Now);
-            if (exc.InnerException != null)
+            using (StreamWriter streamWriter = new StreamWriter(logFile, writeAppend))
             {
-                streamWriter.Write("Inner Exception Type: ");
-                streamWriter.WriteLine(exc.InnerException.GetType().ToString());
-                streamWriter.Write("Inner Exception: ");
-                streamWriter.WriteLine(exc.InnerException.Message);
-                streamWriter.Write("Inner Source: ");
-                streamWriter.WriteLine(exc.InnerException.Source);
-                if (exc.InnerException.StackTrace != null)
+                streamWriter.WriteLine("********** {0} **********", DateTime.Now);
+                if (exc.InnerException != null)
                 {
-                    streamWriter.WriteLine("Inner Stack Trace: ");
-                    streamWriter.WriteLine(exc.InnerException.StackTrace);
+                    streamWriter.Write("Inner Exception Type: ");
+                    streamWriter.WriteLine(exc.InnerException.GetType().ToString());
+                    streamWriter.Write("Inner Exception: ");
+                    streamWriter.WriteLine(exc.InnerException.Message);
+                    streamWriter.Write("Inner Source: ");
+                    streamWriter.WriteLine(exc.InnerException.Source);
+                    if (exc.InnerException.StackTrace != null)
+                    {
+                        streamWriter.WriteLine("Inner Stack Trace: ");
+                        streamWriter.WriteLine(exc.InnerException.StackTrace);
+                    }
                 }
+                streamWriter.Write("Exception Type: ");
+                streamWriter.WriteLine(exc.GetType().ToString());
+                streamWriter.WriteLine("Exception: " + exc.Message);
+                if (exc.StackTrace != null)
+                {
+                    streamWriter.WriteLine("Stack Trace: ");
+                    streamWriter.WriteLine(exc.StackTrace);
+                    streamWriter.WriteLine();
+                }
+                streamWriter.Close();
             }
-            streamWriter.Write("Exception Type: ");
-            streamWriter.WriteLine(exc.GetType().ToString());
-            streamWriter.WriteLine("Exception: " + exc.Message);
-            if (exc.StackTrace != null)
-            {
-                streamWriter.WriteLine("Stack Trace: ");
-                streamWriter.WriteLine(exc.StackTrace);
-                streamWriter.WriteLine();
-            }
-            streamWriter.Close();
         }
         catch { }  
     }

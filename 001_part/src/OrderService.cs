@@ -194,7 +194,7 @@ public class OrderService : IOrderService
                                 if (TD.Count > 0)
                                 {
                                     saveData.CalculateTotal(13, HD, TD, true, true, false);
-                                    bl = saveData.SaveTransaction(13, HD, TD, true);
+                                    bl &= saveData.SaveTransaction(13, HD, TD, true);
                                     Sno = 0;
                                     HD.ClearData();
                                     TD.Clear();
@@ -246,7 +246,7 @@ public class OrderService : IOrderService
                     if (TD.Count > 0)
                     {
                         saveData.CalculateTotal(13, HD, TD, true, true, false);
-                        bl = saveData.SaveTransaction(13, HD, TD, true);
+                        bl &= saveData.SaveTransaction(13, HD, TD, true);
                         Sno = 0;
                         HD.ClearData();
                         TD.Clear();
@@ -272,7 +272,7 @@ public class OrderService : IOrderService
                 throw new Exception("Download version is empty.");
             }
             String uri = WebConfigINI.value(WebConfigINI.SectionName.GeneralConfig, WebConfigINI.SettingName.CrmUrl);
-            uri = uri + "/downloads/" + sp.Version + "/WOServicePack.exe";
+            uri = uri + "/downloads/" + Uri.EscapeDataString(sp.Version) + "/WOServicePack.exe";
             string tempPath = WebConfigINI.path + "\\WOServicePack.exe";
             if (System.IO.File.Exists(tempPath))
             {

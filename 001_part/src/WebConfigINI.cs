@@ -210,7 +210,7 @@ public static class WebConfigINI
         String returnvalue = ini.GetSetting(sectionStr, settingStr);
         if (settingName.Equals(SettingName.DataSyncMaxRows))
         {
-            returnvalue = ((returnvalue.ToString().Trim().Equals("") ? "0" : returnvalue).Equals("0")) ? "2000" : returnvalue;
+            returnvalue = (((returnvalue ?? "").Trim().Equals("") ? "0" : returnvalue).Equals("0")) ? "2000" : returnvalue;
         }
         return returnvalue;
     }

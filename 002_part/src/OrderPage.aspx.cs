@@ -145,8 +145,9 @@ public partial class OrderPage : System.Web.UI.Page
                 }
                 else if (orderStatus[2].ToLower().Equals("failed"))
                 {
-                    pageCommonVariable.orderSeqNo = 0;
-                    long.TryParse(orderStatus[0].ToString(), out pageCommonVariable.orderSeqNo);
+                    long orderSeqNo = 0;
+                    long.TryParse(orderStatus[0].ToString(), out orderSeqNo);
+                    pageCommonVariable.orderSeqNo = orderSeqNo;
 
 
                     if (orderStatus[3].Trim().Equals("") && pageCommonVariable.orderSeqNo > 0)
@@ -270,8 +271,8 @@ public partial class OrderPage : System.Web.UI.Page
                             }
                             if (Session["uType"].ToString() != "C")
                             {
-                                Customer.Text = Request.QueryString["Customername"].ToString();
-                                txtCustomerCode.Text = Request.QueryString["CustomerCode"].ToString();
+                                Customer.Text = Convert.ToString(Request.QueryString["Customername"]);
+                                txtCustomerCode.Text = Convert.ToString(Request.QueryString["CustomerCode"]);
                                 btnViewData.Visible = false;
                             }
                             cookiessave();
@@ -281,8 +282,10 @@ public partial class OrderPage : System.Web.UI.Page
                         #endregion
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Log.writeLog(ex);
+                    DisplayError(ex.Message, true);
                     SetInitialRow();
                 }
             }
@@ -509,42 +512,46 @@ public partial class OrderPage : System.Web.UI.Page
     {
         try
         {
-            SqlConnection oCon = new SqlConnection(WebConfigINI.DatabaseConnetion(WebConfigINI.SectionName.WebOrderConnection));
-            oCon.Open();
-            SqlCommand cmd = new SqlCommand("getCustomerMasterData_WO", oCon);
-            cmd.CommandType = CommandType.StoredProcedure;
-            CusID = Convert.ToInt32(txtCustomerCode.Text);
-            cmd.Parameters.Add(new SqlParameter("@CustId", Convert.ToInt32(CusID)));
-            cmd.Parameters.Add(new SqlParameter("@custtimestamp", Convert.ToInt64("0")));
-
-            if (oCon.State != ConnectionState.Open)
+            using (SqlConnection oCon = new SqlConnection(WebConfigINI.DatabaseConnetion(WebConfigINI.SectionName.WebOrderConnection)))
             {
                 oCon.Open();
-            }
-            using (SqlDataReader oReader = cmd.ExecuteReader())
-            {
-                while (oReader.Read())
+                using (SqlCommand cmd = new SqlCommand("getCustomerMasterData_WO", oCon))
                 {
-                    string Desc;
-                    Desc = "";
-                    if (oReader["cus_address"].ToString() != "")
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    CusID = Convert.ToInt32(txtCustomerCode.Text);
+                    cmd.Parameters.Add(new SqlParameter("@CustId", Convert.ToInt32(CusID)));
+                    cmd.Parameters.Add(new SqlParameter("@custtimestamp", Convert.ToInt64("0")));
+
+                    if (oCon.State != ConnectionState.Open)
                     {
-                        Desc = Desc + oReader["cus_address"].ToString() + "</br>";
+                        oCon.Open();
                     }
-                    if (oReader["cus_place"].ToString() != "")
+                    using (SqlDataReader oReader = cmd.ExecuteReader())
                     {
-                        Desc = Desc + oReader["cus_place"].ToString() + "</br>";
+                        while (oReader.Read())
+                        {
+                            string Desc;
+                            Desc = "";
+                            if (oReader["cus_address"].ToString() != "")
+                            {
+                                Desc = Desc + oReader["cus_address"].ToString() + "</br>";
+                            }
+                            if (oReader["cus_place"].ToString() != "")
+                            {
+                                Desc = Desc + oReader["cus_place"].ToString() + "</br>";
+                            }
+                            if (oReader["cus_mobile"].ToString() != "")
+                            {
+                                Desc = Desc + oReader["cus_mobile"].ToString() + "</br>";
+                            }
+                        }
                     }
-                    if (oReader["cus_mobile"].ToString() != "")
+
+                    if (oCon.State != ConnectionState.Closed)
                     {
-                        Desc = Desc + oReader["cus_mobile"].ToString() + "</br>";
+                        oCon.Close();
                     }
                 }
-            }
-
-            if (oCon.State != ConnectionState.Closed)
-            {
-                oCon.Close();
             }
         }
         catch (Exception ex)
@@ -630,7 +637,7 @@ public partial class OrderPage : System.Web.UI.Page
             string[] ProductVal = txtProductCode.Text.Split('~');
             int prodCode = Convert.ToInt32(ProductVal[0]);
             decimal total = (decimal)qty * Convert.ToDecimal(ProductVal[2]);
-            if (total < 1)
+            if (total <= 0)
             {
                 lblErrorMsg.Visible = true;
                 lblErrorMsg.Text = "Unable to add row, Due to price value is zero.";
@@ -739,8 +746,10 @@ public partial class OrderPage : System.Web.UI.Page
             }
             return false;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Log.writeLog(ex);
+            DisplayError(ex.Message, true);
             return false;
         }
     }
@@ -1233,7 +1242,7 @@ public partial class OrderPage : System.Web.UI.Page
 
             if (Session["uType"].ToString() != "C")
             {
-                Response.Redirect("OrderPage.aspx?CustomerName=" + Customer.Text + "&CustomerCode=" + txtCustomerCode.Text);
+                Response.Redirect("OrderPage.aspx?CustomerName=" + HttpUtility.UrlEncode(Customer.Text) + "&CustomerCode=" + txtCustomerCode.Text);
             }
             else
             {

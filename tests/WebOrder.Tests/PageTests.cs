@@ -113,11 +113,13 @@ namespace WebOrder.Tests
         [Fact]
         public void The_cart_cookie_is_loaded_again_with_current_product_data()
         {
-            Browser page = new Browser("2~R~true") { Cookies = { ["WOCart"] = "[{\"C\":\"1003\",\"Q\":\"2\"},{\"C\":\"1001\",\"Q\":\"1\"}]" } };
+            String cart = "[{\"C\":\"1003\",\"Q\":\"2\"},{\"C\":\"1001\",\"Q\":\"1\"}]";
+            Browser page = new Browser("2~R~true") { Cookies = { ["WOCart"] = cart } };
             page.Open("?CustomerName=City%20Chemists&CustomerCode=103");
             Assert.Equal(new[] { Syrup, Paracetamol }, page.Products());
             Assert.Equal(new[] { "209.8", "209.8", "2", "3" }, Totals(page));
             Assert.Equal(new[] { "City Chemists", "103" }, new[] { page.Value("Customer"), page.Value("txtCustomerCode") });
+            Assert.Equal(new[] { Syrup, Paracetamol }, new Browser("2~R~true") { Cookies = { ["WOCart"] = cart } }.Open().Products());
         }
 
         [Fact]
@@ -145,7 +147,7 @@ namespace WebOrder.Tests
         [Fact]
         public void A_failed_save_keeps_the_temporary_order_and_the_next_try_completes_it()
         {
-            Browser page = Rep("103").Add(Antacid, "2");
+            Browser page = Rep("103").Add(Antacid, "2"), other = Rep("101").Add(Paracetamol, "1");
             Site.Execute("ALTER TABLE Tax_Master RENAME TO Tax_Master_off");
             try
             {
@@ -159,6 +161,7 @@ namespace WebOrder.Tests
             int seqno = Site.Scalar("select max(Seqno) from TransactionHeader");
             Assert.Equal(0, Site.Scalar("select Billno from TransactionHeader where Seqno=@p0", seqno));
             Assert.Equal(new[] { Antacid }, page.Products());
+            Assert.Contains("Your Order Number is", other.Post("btnPlaceOrder").Text("lblError"));
 
             Match placed = Regex.Match(page.Post("btnPlaceOrder").Text("lblError"), "Your Order Number is (\\d+)");
             Assert.True(placed.Success, page.Text("lblPassErr"));

@@ -45,6 +45,7 @@ namespace WebOrder.Tests
             Assert.Equal(new[] { 1004, 1005 }, Site.Json("GET", Svc + "GetProductDetails/3").Select(p => (int)p["Prod_Code"]).OrderBy(p => p));
             Site.WithSetting("DataSyncMaxRows", "2", () => Assert.Equal(2, Site.Json("GET", Svc + "GetProductDetails/0").Count()));
             Site.WithSetting("DataSyncMaxRows", "", () => Assert.Equal(5, Site.Json("GET", Svc + "GetProductDetails/0").Count()));
+            Site.WithSetting("DataSyncMaxRows", null, () => Assert.Equal(5, Site.Json("GET", Svc + "GetProductDetails/0").Count()));
         }
 
         [Fact]

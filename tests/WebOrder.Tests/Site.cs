@@ -70,13 +70,13 @@ namespace WebOrder.Tests
             return Convert.ToInt32(Query(sql, values).Rows[0][0]);
         }
 
-        /// <summary>Runs the action with one WebConfig.ini setting changed, then puts the file back.</summary>
+        /// <summary>Runs the action with one WebConfig.ini setting changed (null leaves it out), then puts the file back.</summary>
         public static void WithSetting(String key, String value, Action action)
         {
             String original = File.ReadAllText(Ini);
             try
             {
-                File.WriteAllText(Ini, Regex.Replace(original, "^" + key + "=.*$", key + "=" + value, RegexOptions.Multiline));
+                File.WriteAllText(Ini, Regex.Replace(original, "^" + key + "=.*$", value == null ? "" : key + "=" + value, RegexOptions.Multiline));
                 action();
             }
             finally
