@@ -110,7 +110,7 @@ public class OrderService : IOrderService
         try
         {
             GlobalSetting();
-            dt = new GarreDor.Common.DatabaseUtil().ExecuteQuery("Select  top " + WebConfigINI.value(WebConfigINI.SectionName.WebOrderConfig, WebConfigINI.SettingName.DataSyncMaxRows).ToString() + " * from QryGetWebProduct where Prod_CompanyID in (0," + MultiCompany + ") and  Prodtimestamp>'" + SqlText(ProdID) + "'", true);
+            dt = new GarreDor.Common.DatabaseUtil().ExecuteQuery("Select  top " + WebConfigINI.value(WebConfigINI.SectionName.WebOrderConfig, WebConfigINI.SettingName.DataSyncMaxRows) + " * from QryGetWebProduct where Prod_CompanyID in (0," + MultiCompany + ") and  Prodtimestamp>'" + SqlText(ProdID) + "'", true);
             foreach (DataRow dr in dt.Rows)
             {
                 ProductMaster prod = new ProductMaster();
@@ -143,9 +143,6 @@ public class OrderService : IOrderService
         try
         {
             GlobalSetting();
-            GarreDor.Common.TransactionHeaderData HD = new GarreDor.Common.TransactionHeaderData();
-            System.Collections.ObjectModel.ObservableCollection<GarreDor.Common.TransactionData> TD = new System.Collections.ObjectModel.ObservableCollection<GarreDor.Common.TransactionData>();
-            GarreDor.Common.SaveData saveData = new GarreDor.Common.SaveData(1);
             foreach (var details in Lrecpt.ListReceipt)
             {
                 string s1 = "Insert into MobReceipt  (MR_Date,MR_Custcode,MR_amount,MR_chequeno,MR_chequedate,MR_RNo,MR_remark,MR_Userid,MR_companyid) values";
@@ -183,7 +180,7 @@ public class OrderService : IOrderService
             {
                 if (!string.IsNullOrEmpty(cid))
                 {
-                    GarreDor.Common.SaveData saveData = new GarreDor.Common.SaveData(1);
+                    GarreDor.Common.SaveData saveData = new GarreDor.Common.SaveData(GarreDor.Common.SaveData.SaveMode.add);
                     HD.ClearData();
                     foreach (var order in Lorder.ListOrderContract)
                     {
@@ -193,8 +190,8 @@ public class OrderService : IOrderService
                             {
                                 if (TD.Count > 0)
                                 {
-                                    saveData.CalculateTotal(13, HD, TD, true, true, false);
-                                    bl &= saveData.SaveTransaction(13, HD, TD, true);
+                                    saveData.CalculateTotal((int)GarreDor.Common.TransactionType.WebOrder, HD, TD, true, true, false);
+                                    bl &= saveData.SaveTransaction((int)GarreDor.Common.TransactionType.WebOrder, HD, TD, true);
                                     Sno = 0;
                                     HD.ClearData();
                                     TD.Clear();
@@ -239,14 +236,14 @@ public class OrderService : IOrderService
                             TDt.Sno = Sno;
                             TDt.RowSerial = Sno;
                             TD.Add(TDt);
-                            saveData.SaveCurrentRow(13, HD, TDt, true, true);
+                            saveData.SaveCurrentRow((int)GarreDor.Common.TransactionType.WebOrder, HD, TDt, true, true);
                             OldBillNo = order.BillNo;
                         }
                     }
                     if (TD.Count > 0)
                     {
-                        saveData.CalculateTotal(13, HD, TD, true, true, false);
-                        bl &= saveData.SaveTransaction(13, HD, TD, true);
+                        saveData.CalculateTotal((int)GarreDor.Common.TransactionType.WebOrder, HD, TD, true, true, false);
+                        bl &= saveData.SaveTransaction((int)GarreDor.Common.TransactionType.WebOrder, HD, TD, true);
                         Sno = 0;
                         HD.ClearData();
                         TD.Clear();

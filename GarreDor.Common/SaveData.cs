@@ -75,10 +75,6 @@ namespace GarreDor.Common
         private readonly SaveMode mode;
         private long keptSeqno = 0;
 
-        public SaveData(int saveMode) : this((SaveMode)saveMode)
-        {
-        }
-
         public SaveData(SaveMode saveMode)
         {
             mode = saveMode;

@@ -36,11 +36,11 @@ namespace WebOrder.Tests
         public void SaveTransaction_numbers_bills_per_type_company_and_year()
         {
             GlobalVariables.TranYear = "2030_2031";
-            long first = Save(new SaveData(1), new TransactionHeaderData { Code = 101, CompanyCode = 1 }, Row(1, 1001, "1", 20, 2));
-            long second = Save(new SaveData(1), new TransactionHeaderData { Code = 101, CompanyCode = 1 }, Row(1, 1001, "1", 20, 2));
-            long otherCompany = Save(new SaveData(1), new TransactionHeaderData { Code = 102, CompanyCode = 2 }, Row(1, 1003, "1", 80, 4));
+            long first = Save(new SaveData(SaveData.SaveMode.add), new TransactionHeaderData { Code = 101, CompanyCode = 1 }, Row(1, 1001, "1", 20, 2));
+            long second = Save(new SaveData(SaveData.SaveMode.add), new TransactionHeaderData { Code = 101, CompanyCode = 1 }, Row(1, 1001, "1", 20, 2));
+            long otherCompany = Save(new SaveData(SaveData.SaveMode.add), new TransactionHeaderData { Code = 102, CompanyCode = 2 }, Row(1, 1003, "1", 80, 4));
             GlobalVariables.TranYear = "2031_2032";
-            long nextYear = Save(new SaveData(1), new TransactionHeaderData { Code = 101, CompanyCode = 1 }, Row(1, 1001, "1", 20, 2));
+            long nextYear = Save(new SaveData(SaveData.SaveMode.add), new TransactionHeaderData { Code = 101, CompanyCode = 1 }, Row(1, 1001, "1", 20, 2));
             GlobalVariables.TranYear = "2026_2027";
             Assert.Equal(new long[] { 1, 2, 1, 1 }, new[] { first, second, otherCompany, nextYear });
         }
@@ -67,7 +67,7 @@ namespace WebOrder.Tests
         {
             var header = new TransactionHeaderData();
             var rows = new ObservableCollection<TransactionData> { Row(1, 1001, "3", 20, 2), Row(2, 1002, "2", 55.5m, 3), Row(3, 1005, "1", 45, 1) };
-            new SaveData(1).CalculateTotal((int)TransactionType.WebOrder, header, rows, true, true, false);
+            new SaveData(SaveData.SaveMode.add).CalculateTotal((int)TransactionType.WebOrder, header, rows, true, true, false);
             Assert.Equal(216m, header.GrossAmount);
             Assert.Equal(3m + 13.32m, header.TaxAmount);
             Assert.Equal(232.32m, header.NetAmount);
