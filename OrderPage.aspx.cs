@@ -31,7 +31,7 @@ public partial class OrderPage : System.Web.UI.Page
 
             if (userSession != null && userSession.Value != "" && !string.IsNullOrEmpty(userSession.Value) && userSession.Value != "null")
             {
-                string[] sessionValue = userSession.Value.ToString().Split('~');
+                string[] sessionValue = userSession.Value.Split('~');
 
                 Session["UserID"] = sessionValue[0];
                 Session["uType"] = sessionValue[1];
@@ -146,7 +146,7 @@ public partial class OrderPage : System.Web.UI.Page
                 else if (orderStatus[2].ToLower().Equals("failed"))
                 {
                     long orderSeqNo = 0;
-                    long.TryParse(orderStatus[0].ToString(), out orderSeqNo);
+                    long.TryParse(orderStatus[0], out orderSeqNo);
                     pageCommonVariable.orderSeqNo = orderSeqNo;
 
 
@@ -190,8 +190,7 @@ public partial class OrderPage : System.Web.UI.Page
             string CookieValue = "";
 
             btnExpDelete.Visible = false;
-            HttpCookie myCookie = new HttpCookie(cookiesNameSetting.cookieName);
-            myCookie = Request.Cookies[cookiesNameSetting.cookieName];
+            HttpCookie myCookie = Request.Cookies[cookiesNameSetting.cookieName];
             if (myCookie != null && myCookie.Value != "" && !string.IsNullOrEmpty(myCookie.Value) && myCookie.Value != "null")
             {
                 CookieValue = myCookie.Value;
@@ -224,10 +223,10 @@ public partial class OrderPage : System.Web.UI.Page
                         #region PointOut
 
                         var productCodes = "";
-                        foreach (DataRow k1 in dtCurrentTable.Rows)
+                        foreach (DataRow cartRow in dtCurrentTable.Rows)
                         {
                             long productCode;
-                            if (!long.TryParse(k1["C"].ToString(), out productCode))
+                            if (!long.TryParse(cartRow["C"].ToString(), out productCode))
                             {
                                 continue;
                             }
@@ -306,18 +305,18 @@ public partial class OrderPage : System.Web.UI.Page
         {
 
             Label lblLifePeriod = (Label)gvProducts.Rows[i].FindControl("lblExpage");
-            Label lbl2 = (Label)gvProducts.Rows[i].FindControl("lblProductName");
+            Label lblProductName = (Label)gvProducts.Rows[i].FindControl("lblProductName");
             int lifePeriod = int.Parse(lblLifePeriod.Text);
 
             if (lifePeriod <= WebCommon.AllowExpiryDaysSA && WebCommon.WODontAllowdExpiryItem.Equals(1))
             {
                 gvProducts.Rows[i].Cells[1].BackColor = System.Drawing.Color.White;
-                lbl2.ForeColor = System.Drawing.Color.Red;
+                lblProductName.ForeColor = System.Drawing.Color.Red;
             }
             else
             {
                 gvProducts.Rows[i].Cells[1].BackColor = System.Drawing.Color.White;
-                lbl2.ForeColor = System.Drawing.Color.Black;
+                lblProductName.ForeColor = System.Drawing.Color.Black;
             }
 
 
@@ -519,7 +518,7 @@ public partial class OrderPage : System.Web.UI.Page
                 {
                     cmd.CommandType = CommandType.StoredProcedure;
                     CusID = Convert.ToInt32(txtCustomerCode.Text);
-                    cmd.Parameters.Add(new SqlParameter("@CustId", Convert.ToInt32(CusID)));
+                    cmd.Parameters.Add(new SqlParameter("@CustId", CusID));
                     cmd.Parameters.Add(new SqlParameter("@custtimestamp", Convert.ToInt64("0")));
 
                     if (oCon.State != ConnectionState.Open)
@@ -564,7 +563,7 @@ public partial class OrderPage : System.Web.UI.Page
     {
         try
         {
-            DataTable dtCus = QueryExecuteObject.dataTable("Select top 10 Prod_Code, Prod_Name from Product_Master order by Prod_Name");
+            DataTable dtProduct = QueryExecuteObject.dataTable("Select top 10 Prod_Code, Prod_Name from Product_Master order by Prod_Name");
         }
         catch (Exception ex)
         {
@@ -785,15 +784,15 @@ public partial class OrderPage : System.Web.UI.Page
 
                         }
 
-                        Label lblHPrice = (Label)gvProducts.Rows[rowIndex].Cells[3].FindControl("lblFree");
-                        if (lblHPrice == null)
+                        Label lblHFree = (Label)gvProducts.Rows[rowIndex].Cells[3].FindControl("lblFree");
+                        if (lblHFree == null)
                         {
-                            TextBox txtPrice = (TextBox)gvProducts.Rows[rowIndex].Cells[3].FindControl("txtFree");
-                            txtPrice.Text = dt.Rows[i]["Free"].ToString();
+                            TextBox txtFree = (TextBox)gvProducts.Rows[rowIndex].Cells[3].FindControl("txtFree");
+                            txtFree.Text = dt.Rows[i]["Free"].ToString();
                         }
                         else
                         {
-                            lblHPrice.Text = dt.Rows[i]["Free"].ToString();
+                            lblHFree.Text = dt.Rows[i]["Free"].ToString();
                         }
 
                         rowIndex++;
@@ -928,7 +927,7 @@ public partial class OrderPage : System.Web.UI.Page
     {
         try
         {
-            int rowIndex = Convert.ToInt32(e.RowIndex);
+            int rowIndex = e.RowIndex;
             DataTable dt = (DataTable)Session["CurrentTable"];
             dt.Rows[rowIndex].Delete();
             dt.AcceptChanges();
@@ -1269,7 +1268,7 @@ public partial class OrderPage : System.Web.UI.Page
                 int.TryParse(txt.Text, out qty);
                 if (qty < 1)
                 {
-                    txt.Text = dt.Rows[rowIndex]["Quantity"].ToString() + "";
+                    txt.Text = dt.Rows[rowIndex]["Quantity"].ToString();
                     return;
                 }
 
