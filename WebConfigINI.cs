@@ -134,8 +134,6 @@ public static class WebConfigINI
         }
         connectionBuilder.ApplicationName = "EntityFramework";
         connectionBuilder.MultipleActiveResultSets = true;
-        // The code uses no ambient transactions; under Mono a thread-pool thread can carry a stray one, which SqlClient would try to enlist in through DTC.
-        connectionBuilder.Enlist = false;
         return connectionBuilder.ConnectionString;
     }
 
@@ -152,7 +150,6 @@ public static class WebConfigINI
         }
         connectionBuilder.ApplicationName = "EntityFramework";
         connectionBuilder.MultipleActiveResultSets = true;
-        connectionBuilder.Enlist = false;
         return connectionBuilder.ConnectionString;
     }
 
